@@ -1,0 +1,18 @@
+namespace RegistryPlus.Edits
+{
+	/// <summary>
+	/// Holds the per-rule option values for one rule within a rule set.
+	/// </summary>
+	public class EditsetException
+	{
+		public string EditName{get;set;}
+  
+		public string SuppressCondition {get;set;}
+		public int EditOption {get;set;}
+		public int SkipEmpty {get;set;}
+		public int SkipFail {get;set;}
+		public int Suppress {get;set;}
+		public int NoSkip {get;set;}
+		public int SuppressWarn {get;set;}
+	}
+}
