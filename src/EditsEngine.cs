@@ -237,13 +237,11 @@ namespace RegistryPlus.Edits
 		}
 
 
-		/// <summary>
-		/// The names list is never cleared, so each call appends to the names from earlier calls.
-		/// </summary>
 		public List<string> GetTableNames()
 		{
 			APIWrapper.CallbackGetTableNames FunctionPointer = new APIWrapper.CallbackGetTableNames(TableNameHandler);
 			IntPtr ptr2Function = System.IntPtr.Zero;
+			tables = new List<string>();
 			ptr2Function = Marshal.GetFunctionPointerForDelegate(FunctionPointer);
 			APIWrapper.Edit_GetTableNames(MetafileIndex, IntPtr.Zero, ptr2Function);
 			return tables;

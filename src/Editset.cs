@@ -11,8 +11,8 @@ namespace RegistryPlus.Edits
         public string Tag { get; set; }
         public string SkipCondition { get; set; }
         public int ExecuteOption { get; set; }
-        public List<Edit> EditsetExceptions { get; set; }
-        public Dictionary<string,Edit> Edits { get; set; }
+        public List<EditsetException> EditsetExceptions { get; set; }
+        public Dictionary<string,EditsetException> Edits { get; set; }
         public int NumEdits { get; set; }
 
         /// <summary>

@@ -62,6 +62,6 @@ namespace RegistryPlus.Edits
 			} 
 		}
 
-		public List<Edit> Exceptions { get; set; }
+		public List<EditsetException> Exceptions { get; set; }
 	}
 }
