@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using RegistryPlus.Edits;
 using Xunit;
 
 namespace RegistryPlus.Edits.Tests
