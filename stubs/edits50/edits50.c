@@ -81,7 +81,7 @@ static void clear_errors(void)
 static Metafile *get(int idx)
 {
 	clear_errors();
-	if (idx < 0 || idx >= fileCount || files[idx].db == NULL)
+	if (idx < 0 || idx >= fileCount)
 	{
 		fail("Unknown metafile index");
 		return NULL;
@@ -119,21 +119,6 @@ static sqlite3_stmt *prepare_format(Metafile *m, const char *format, const char 
 	sqlite3_stmt *stmt = prepare(m, sql, a ? 1 : 0, a, NULL, NULL);
 	sqlite3_free(sql);
 	return stmt;
-}
-
-/* Steps a statement whose rows are not needed; 0, or -1 and an error. */
-static int run(Metafile *m, sqlite3_stmt *stmt)
-{
-	int rc;
-	if (stmt == NULL)
-	{
-		return -1;
-	}
-	while ((rc = sqlite3_step(stmt)) == SQLITE_ROW)
-	{
-	}
-	sqlite3_finalize(stmt);
-	return rc == SQLITE_DONE ? 0 : fail(sqlite3_errmsg(m->db));
 }
 
 static void set_record(Metafile *m, const char *layout, const char *record)
@@ -272,7 +257,7 @@ int Edit_SetEditOptions(int idx, const char *setTag, const char *editTag, int su
 {
 	Metafile *m = get(idx);
 	sqlite3_stmt *stmt;
-	int found;
+	int found, result;
 	if (m == NULL)
 	{
 		return -2;
@@ -289,14 +274,17 @@ int Edit_SetEditOptions(int idx, const char *setTag, const char *editTag, int su
 		return -1;
 	}
 	stmt = prepare(m, "INSERT OR REPLACE INTO temp.EE_Options VALUES (?1, ?2, ?3, ?4, ?5, ?6)", 2, setTag, editTag, NULL);
-	if (stmt)
+	if (stmt == NULL)
 	{
-		sqlite3_bind_int(stmt, 3, suppress);
-		sqlite3_bind_int(stmt, 4, skipEmpty);
-		sqlite3_bind_int(stmt, 5, skipFailed);
-		sqlite3_bind_int(stmt, 6, noSkips);
+		return -1;
 	}
-	return run(m, stmt);
+	sqlite3_bind_int(stmt, 3, suppress);
+	sqlite3_bind_int(stmt, 4, skipEmpty);
+	sqlite3_bind_int(stmt, 5, skipFailed);
+	sqlite3_bind_int(stmt, 6, noSkips);
+	result = sqlite3_step(stmt) == SQLITE_DONE ? 0 : fail(sqlite3_errmsg(m->db));
+	sqlite3_finalize(stmt);
+	return result;
 }
 
 int Edit_RunEdits(int idx, const char *setTag, const char *layoutTag, const char *record, int option, int *errorsOut, void *obj,
