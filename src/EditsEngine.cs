@@ -233,6 +233,7 @@ namespace RegistryPlus.Edits
 			columns = new List<TableColumn>();
 			ptr2Function = Marshal.GetFunctionPointerForDelegate(FunctionPointer);
 			APIWrapper.Edit_GetTableStructure(MetafileIndex, TableName, IntPtr.Zero, ptr2Function);
+			GC.KeepAlive(FunctionPointer);
 			return (structure.Columns = columns);
 		}
 
@@ -244,6 +245,7 @@ namespace RegistryPlus.Edits
 			tables = new List<string>();
 			ptr2Function = Marshal.GetFunctionPointerForDelegate(FunctionPointer);
 			APIWrapper.Edit_GetTableNames(MetafileIndex, IntPtr.Zero, ptr2Function);
+			GC.KeepAlive(FunctionPointer);
 			return tables;
 		}
 
@@ -290,6 +292,7 @@ namespace RegistryPlus.Edits
 				APIWrapper.Edit_CursorNext(MetafileIndex, "mycursor");
 			}
 			APIWrapper.Edit_CloseCursor(MetafileIndex, "mycursor");
+			GC.KeepAlive(FunctionPointer);
 
 			return currenttable;
 		}
@@ -367,6 +370,7 @@ namespace RegistryPlus.Edits
 			IntPtr ptr2Function = System.IntPtr.Zero;
 			ptr2Function = Marshal.GetFunctionPointerForDelegate(FunctionPointer);
 			APIWrapper.Edit_GetPKeys(MetafileIndex, TableName, "", IntPtr.Zero, ptr2Function);
+			GC.KeepAlive(FunctionPointer);
 
 			ptr2Function = IntPtr.Zero;
 			APIWrapper.CallbackReadData ReadFunctionPointer = new APIWrapper.CallbackReadData(ReadDataHandler);
@@ -387,6 +391,7 @@ namespace RegistryPlus.Edits
 				APIWrapper.Edit_ReadData(MetafileIndex, TableName, pkey, IntPtr.Zero, ptr2Function);
 				currenttable.Rows.Add(currentrow);
 			}
+			GC.KeepAlive(ReadFunctionPointer);
 
 			return currenttable;
 
@@ -560,7 +565,7 @@ namespace RegistryPlus.Edits
 
 		/// <summary>
 		/// A non-null CurrentEditset supplies its own ExecuteOption, and the argument is then
-		/// ignored. The GCHandle created here is never freed.
+		/// ignored.
 		/// </summary>
 		public List<EditError> RunEditset(string EditsetTag, string LayoutTag, string DataRecord, int ExecuteOption)
 		{
@@ -583,6 +588,8 @@ namespace RegistryPlus.Edits
 			{
 				status = APIWrapper.Edit_RunEdits(MetafileIndex, EditsetTag, LayoutTag, DataRecord, ExecuteOption, ref errors, MyHandle, ptr2Function);
 			}
+			GC.KeepAlive(FunctionPointer);
+			GCHandle.FromIntPtr(MyHandle).Free();
 
 
 			if (status != 0)
@@ -614,6 +621,7 @@ namespace RegistryPlus.Edits
 
 			//Error Fields are sent back through a callback function in response to a call to APIWrapper.Edit_GetEditDetails
 			APIWrapper.Edit_GetEditDetails(MetafileIndex, edit_tag, ptr2object, ptr2Function);
+			GC.KeepAlive(FunctionPointer);
 
 
 			err.ErrorFields = ErrorFields;
@@ -652,8 +660,7 @@ namespace RegistryPlus.Edits
 
 			//Create a pointer to the callback mapped to this class
 			IntPtr MyHandle = IntPtr.Zero;
-			// GCHandle.Alloc is called again below, so two handles are created and neither is
-			// freed.
+			// GCHandle.Alloc is called again below, so the first handle is freed there.
 			MyHandle = GCHandle.ToIntPtr(GCHandle.Alloc(this));
 			//Map delegates to callback, maps to APIWrapper.CallbackDebugFunction
 			APIWrapper.CallbackDebugFunction debugPtr = new APIWrapper.CallbackDebugFunction(MyDebugLogic);
@@ -663,6 +670,7 @@ namespace RegistryPlus.Edits
 			APIWrapper.CallbackDebugFieldsFunction debugFldsPtr = new APIWrapper.CallbackDebugFieldsFunction(MyDebugFields);
 
 			APIWrapper.CallbackRunEdits MyRunEdits = new APIWrapper.CallbackRunEdits(MyEditResults);
+			GCHandle.FromIntPtr(MyHandle).Free();
 			MyHandle = GCHandle.ToIntPtr(GCHandle.Alloc(this));
 
 			//Create pointers based on the mapped callback functions
@@ -717,13 +725,18 @@ namespace RegistryPlus.Edits
 
 			APIWrapper.Edit_UpdateRecordByTag(MetafileIndex, layout_tag, data);
 			APIWrapper.Edit_DebugEdit(MetafileIndex, edit_tag, layout_tag, data, MyHandle, MyContext, funcVars, funcFlds, editResults);
+			GC.KeepAlive(debugPtr);
+			GC.KeepAlive(debugVarsPtr);
+			GC.KeepAlive(debugFldsPtr);
+			GC.KeepAlive(MyRunEdits);
+			GCHandle.FromIntPtr(MyHandle).Free();
 
 
 
 
 			int status = 0;
 			//Error check
-			status = APIWrapper.Edit_GetEngineErrorsCount(MetafileIndex, ref status);
+			APIWrapper.Edit_GetEngineErrorsCount(MetafileIndex, ref status);
 			string errMsg = "";
 
 			if (status != 0)

@@ -176,6 +176,7 @@ namespace RegistryPlus.Edits.Tests
 			List<EditError> errors = engine.RunSingleFieldEdit("ALL", "SAMPLE", Faulty, "Age at Diagnosis");
 			Assert.Equal(new[] { "Age at Diagnosis" }, Failed(errors));
 			Assert.Equal("Age at Diagnosis must be 000-120", errors[0].Message);
+			Assert.Contains("Unknown edit", Assert.Throws<Exception>(() => engine.RunSingleFieldEdit("SEX", "SAMPLE", Faulty, "Primary Site")).Message);
 		}
 
 		[Fact]
