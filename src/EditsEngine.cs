@@ -514,7 +514,7 @@ namespace RegistryPlus.Edits
 			newcol.FieldName = FieldName;
 			newcol.DataType = DataType;
 			// Only the exact text "NULLABLE" marks a column as nullable.
-			newcol.Nullable = (Nullability == "NULLABLE" ? 1 : 0) == 1 ? true : false;
+			newcol.Nullable = Nullability == "NULLABLE";
 			newcol.Default = default_value;
 			columns.Add(newcol);
 		}
@@ -795,8 +795,6 @@ namespace RegistryPlus.Edits
 
 		private void MyDebugFields(IntPtr ptr2Object, [In][MarshalAs(UnmanagedType.LPStr)] string fieldName)
 		{
-			ErrorField fld = new ErrorField();
-			fld.FieldName = fieldName;
 			System.Console.WriteLine(fieldName);
 		}
 	}
