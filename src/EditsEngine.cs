@@ -176,10 +176,10 @@ namespace RegistryPlus.Edits
 
 		public List<string> GetEditsets()
 		{
-			DataTable IRules = GetCursorData("select editsetname from ee_editsets");
+			DataTable IEditsets = GetCursorData("select editsetname from ee_editsets");
 			List<string> EditSets = new List<string>();
 
-			foreach (DataRow row in IRules.Rows)
+			foreach (DataRow row in IEditsets.Rows)
 			{
 				EditSets.Add(row["editsetname"].ToString());
 			}
@@ -190,15 +190,15 @@ namespace RegistryPlus.Edits
 
 		public List<string> GetEdits(string EditsetTag)
 		{
-			DataTable IRules = GetCursorData(@"select editname from ee_edits a join ee_editseteditspivot b on a.pkey = b.editpkey join ee_editsets c on c.pkey = b.editsetpkey where editsettag = '" + EscapeSql(EditsetTag) + "'");
-			List<string> EditSets = new List<string>();
+			DataTable IEdits = GetCursorData(@"select editname from ee_edits a join ee_editseteditspivot b on a.pkey = b.editpkey join ee_editsets c on c.pkey = b.editsetpkey where editsettag = '" + EscapeSql(EditsetTag) + "'");
+			List<string> Edits = new List<string>();
 
-			foreach (DataRow row in IRules.Rows)
+			foreach (DataRow row in IEdits.Rows)
 			{
-				EditSets.Add(row["editname"].ToString());
+				Edits.Add(row["editname"].ToString());
 			}
 
-			return EditSets;
+			return Edits;
 		}
 
 
@@ -653,7 +653,7 @@ namespace RegistryPlus.Edits
 		public List<EditError> RunSingleFieldEdit(string editset_tag, string layout_tag, string data, string field_name)
 		{
             //debug function calls parameters below
-			IntPtr MyContext = IntPtr.Zero;
+			IntPtr funcDebug = IntPtr.Zero;
 			IntPtr funcVars = IntPtr.Zero;
 			IntPtr funcFlds = IntPtr.Zero;
 			IntPtr editResults = IntPtr.Zero;
@@ -680,7 +680,7 @@ namespace RegistryPlus.Edits
 			MyRunEdits = new APIWrapper.CallbackRunEdits(MyEditResults);
 
 			//Create pointers for the method calls
-			MyContext = Marshal.GetFunctionPointerForDelegate(debugPtr);
+			funcDebug = Marshal.GetFunctionPointerForDelegate(debugPtr);
 			funcVars = Marshal.GetFunctionPointerForDelegate(debugVarsPtr);
 			funcFlds = Marshal.GetFunctionPointerForDelegate(debugFldsPtr);
 			editResults = Marshal.GetFunctionPointerForDelegate(MyRunEdits);
@@ -724,7 +724,7 @@ namespace RegistryPlus.Edits
 
 
 			APIWrapper.Edit_UpdateRecordByTag(MetafileIndex, layout_tag, data);
-			APIWrapper.Edit_DebugEdit(MetafileIndex, edit_tag, layout_tag, data, MyHandle, MyContext, funcVars, funcFlds, editResults);
+			APIWrapper.Edit_DebugEdit(MetafileIndex, edit_tag, layout_tag, data, MyHandle, funcDebug, funcVars, funcFlds, editResults);
 			GC.KeepAlive(debugPtr);
 			GC.KeepAlive(debugVarsPtr);
 			GC.KeepAlive(debugFldsPtr);
@@ -734,12 +734,12 @@ namespace RegistryPlus.Edits
 
 
 
-			int status = 0;
+			int count = 0;
 			//Error check
-			APIWrapper.Edit_GetEngineErrorsCount(MetafileIndex, ref status);
+			APIWrapper.Edit_GetEngineErrorsCount(MetafileIndex, ref count);
 			string errMsg = "";
 
-			if (status != 0)
+			if (count != 0)
 			{
 				errMsg = Common.GetEngineErrors(MetafileIndex);
 				// An error is thrown only when the engine actually supplies message text.
