@@ -9,7 +9,7 @@ using RegistryPlus.NAACCRLayout;
 namespace RegistryPlus.Edits
 {
 	/// <summary>
-	/// Wraps one loaded rules file, identified by MetafileIndex, and funnels engine callbacks into
+	/// Wraps one loaded metafile, identified by MetafileIndex, and funnels engine callbacks into
 	/// instance state, so one instance must not run two calls at once.
 	/// </summary>
 	public class EditsEngine
@@ -89,7 +89,7 @@ namespace RegistryPlus.Edits
 
 
 		/// <summary>
-		/// Returns one tag per matching row of the rule-to-field pivot, so a tag can repeat, and an
+		/// Returns one tag per matching row of the edit-to-field pivot, so a tag can repeat, and an
 		/// unknown field gives an empty list.
 		/// </summary>
 		public List<string> GetEditTagsByFieldName(string FieldName)
@@ -131,7 +131,7 @@ namespace RegistryPlus.Edits
 
 
 		/// <summary>
-		/// Loads the rule set, then sets the suppress flag on every rule tied to the field; on
+		/// Loads the edit set, then sets the suppress flag on every edit tied to the field; on
 		/// failure it returns the message instead of throwing, and it returns an empty string on
 		/// success.
 		/// </summary>
@@ -206,7 +206,7 @@ namespace RegistryPlus.Edits
 		//Only Edit Sets need to be loaded before running
 		public void LoadEditset(string EditsetTag, string LayoutTag)
 		{
-			// The handle is kept only when a current rule set object exists; otherwise the loaded
+			// The handle is kept only when a current edit set object exists; otherwise the loaded
 			// handle is dropped.
 			if (CurrentEditset != null)
 			{
@@ -325,7 +325,7 @@ namespace RegistryPlus.Edits
 
 
 		/// <summary>
-		/// The query can repeat a field once for each rule that uses it, so duplicates are dropped
+		/// The query can repeat a field once for each edit that uses it, so duplicates are dropped
 		/// here while keeping ascending order.
 		/// </summary>
 		public List<int> GetEditsetFields(string EditsetTag)
@@ -600,7 +600,7 @@ namespace RegistryPlus.Edits
 		}
 
 		/// <summary>
-		/// Called once per failed rule. It asks the engine for the rule's fields, which arrive
+		/// Called once per failed edit. It asks the engine for the edit's fields, which arrive
 		/// synchronously through GetDetailsHandler into ErrorFields.
 		/// </summary>
 		private void RunEditsHandler(IntPtr ptr2object, string edit_tag, string edit_name, string admin_code, string error_type, string message)
@@ -616,7 +616,7 @@ namespace RegistryPlus.Edits
 			err.Message = message;
 			err.MsgType = error_type;
 			err.EditName = edit_name;
-			// A fresh list per failure keeps the fields of one rule from mixing with another's.
+			// A fresh list per failure keeps the fields of one edit from mixing with another's.
 			ErrorFields = new List<ErrorField>();
 
 			//Error Fields are sent back through a callback function in response to a call to APIWrapper.Edit_GetEditDetails
@@ -647,7 +647,7 @@ namespace RegistryPlus.Edits
 
 
 		/// <summary>
-		/// Runs the one single-field rule tied to the field in the rule set; if the name or rule
+		/// Runs the one single-field edit tied to the field in the edit set; if the name or edit
 		/// lookup does not match exactly one row, an empty tag or field number 0 is used.
 		/// </summary>
 		public List<EditError> RunSingleFieldEdit(string editset_tag, string layout_tag, string data, string field_name)

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 namespace RegistryPlus.Edits
 {
     /// <summary>
-    /// Handle holds the value returned by Edit_LoadEditSet for this rule set.
+    /// Handle holds the value returned by Edit_LoadEditSet for this edit set.
     /// </summary>
     public class Editset
     {
@@ -16,7 +16,7 @@ namespace RegistryPlus.Edits
         public int NumEdits { get; set; }
 
         /// <summary>
-        /// This is set only by LoadEditset when this object is the current rule set.
+        /// This is set only by LoadEditset when this object is the current edit set.
         /// </summary>
         public int Handle { get; set; }
     }

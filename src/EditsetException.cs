@@ -1,7 +1,7 @@
 namespace RegistryPlus.Edits
 {
 	/// <summary>
-	/// Holds the per-rule option values for one rule within a rule set.
+	/// Holds the per-edit option values for one edit within an edit set.
 	/// </summary>
 	public class EditsetException
 	{
