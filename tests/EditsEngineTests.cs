@@ -8,7 +8,7 @@ using Xunit;
 namespace RegistryPlus.Edits.Tests
 {
 	/// <summary>
-	/// The jobs of EditsEngine on sample.smf (stubs/edits50/sample.sql) through the engine stand-in.
+	/// EditsEngine on sample.smf (stubs/edits50/sample.sql) through the engine stand-in.
 	/// Records are Sex (1), Primary Site (2-5), Age at Diagnosis (6-8), Year of Diagnosis (9-12).
 	/// </summary>
 	public class EditsEngineTests
